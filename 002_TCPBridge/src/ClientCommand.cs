@@ -1,0 +1,6 @@
+namespace Evraro.BelvaRo.TCPBridge
+{
+    public abstract class ClientCommand : Command
+    {
+    }
+}
