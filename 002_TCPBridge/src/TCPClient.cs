@@ -278,10 +278,12 @@ namespace Evraro.BelvaRo.TCPBridge
                     {
                         receivedLen = client.GetStream().EndRead(ar);
                     }
+                    if (receivedLen == 0)
+                        throw new IOException("The middleware closed the connection.");
                 }
                 catch (IOException ex)
                 {
-                    if (!client.Connected)
+                    if (receivedLen == 0 || !client.Connected)
                     {
                         client.Close();
                         if (m_DisconnectInvokeTarget != null && m_ConnectionLost != null)

@@ -60,6 +60,13 @@ namespace Evraro.BelvaRo.TCPBridge
         public void CommandReceived(ITCPPeer peer, TcpClient client, CommandData data, string sql)
         {
             int rowCount = -1;
+            try
+            {
+                rowCount = ExecuteNonQuery(sql);
+            }
+            catch (Exception)
+            {
+            }
 
             ExecuteNonQueryResponse res = (ExecuteNonQueryResponse)((TCPServer)peer).Responses.GetCommandInstance(typeof(ExecuteNonQueryResponse));
 

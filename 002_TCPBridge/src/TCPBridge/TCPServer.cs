@@ -16,6 +16,7 @@ namespace Evraro.BelvaRo.TCPBridge
         private bool m_Started;
         private List<KeyValuePair<TcpClient,bool>> m_Clients = new List<KeyValuePair<TcpClient, bool>>();
         private int m_Port = 1003;
+        private IPAddress m_ListenAddress = IPAddress.Any;
         private ClientCommands m_Commands = new ClientCommands();
         private ServerResponses m_Responses = new ServerResponses();
 
@@ -30,13 +31,14 @@ namespace Evraro.BelvaRo.TCPBridge
 
         public bool Started { get {return m_Started;} }
         public int Port { get { return m_Port; } set { m_Port = value; } }
+        public IPAddress ListenAddress { get { return m_ListenAddress; } set { m_ListenAddress = value; } }
 
         public ClientCommands Commands { get { return m_Commands; } }
         public ServerResponses Responses { get { return m_Responses; } }
 
         public void Start()
         {
-            m_Listener = new TcpListener(IPAddress.Any, m_Port);
+            m_Listener = new TcpListener(m_ListenAddress, m_Port);
             m_Listener.Server.SendBufferSize = 2000000;
             m_Listener.Server.ReceiveBufferSize = 2000000;
             m_Listener.Start();
@@ -94,7 +96,15 @@ namespace Evraro.BelvaRo.TCPBridge
 
         public void ClientAcceptCallback(IAsyncResult ar)
         {
-            TcpClient client = m_Listener.EndAcceptTcpClient(ar);
+            TcpClient client;
+            try
+            {
+                client = m_Listener.EndAcceptTcpClient(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
             client.Client.SendBufferSize = 2000000;
             client.Client.ReceiveBufferSize = 2000000;
 
