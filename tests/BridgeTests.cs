@@ -57,10 +57,7 @@ namespace Evraro.BelvaRo.Tests
 
         private T Send<T>(Type commandType, params object[] parameters) where T : ResponseCommand
         {
-            Command command = m_Client.Commands.GetCommandInstance(commandType);
-            command.SendCommand(m_Client.ClientSocket, (CommandData)commandType.GetMethod("Prepare").Invoke(command, parameters));
-            Assert.True(m_Client.WaitResponseMutex(typeof(T)));
-            return (T)m_Client.Responses.GetCommandInstance(typeof(T));
+            return Fixtures.Send<T>(m_Client, commandType, parameters);
         }
 
         private AuthenticateResponse Authenticate(string password)
@@ -73,6 +70,7 @@ namespace Evraro.BelvaRo.Tests
         {
             Assert.True(m_AutoReportManager.IsStarted);
             Assert.True(Connect());
+            Assert.False(TCPClient.ShouldCompress(m_Client.ClientSocket));
 
             AuthenticateResponse refused = Authenticate("wrong");
             Assert.False(refused.ReturnedAccept);
@@ -172,7 +170,11 @@ namespace Evraro.BelvaRo.Tests
 
             m_Server.Stop();
             Assert.False(m_Server.Started);
-            Thread.Sleep(500);
+            TcpListener stopped = new TcpListener(IPAddress.Loopback, 0);
+            stopped.Start();
+            IAsyncResult pendingAccept = stopped.BeginAcceptTcpClient(null, null);
+            stopped.Stop();
+            m_Server.ClientAcceptCallback(pendingAccept);
             m_Client = new TCPClient();
             Assert.False(Connect());
         }

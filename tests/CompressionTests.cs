@@ -50,13 +50,8 @@ namespace Evraro.BelvaRo.Tests
                 client.Connect("10.213.77.2");
                 Assert.True(client.WaitResponseMutex(typeof(ConnectResponse)));
                 Assert.True(TCPClient.ShouldCompress(client.ClientSocket));
-                AuthenticateCommand authenticate = (AuthenticateCommand)client.Commands.GetCommandInstance(typeof(AuthenticateCommand));
-                authenticate.SendCommand(client.ClientSocket, authenticate.Prepare("admin", "secret", "test"));
-                Assert.True(client.WaitResponseMutex(typeof(AuthenticateResponse)));
-                ExecuteQueryCommand query = (ExecuteQueryCommand)client.Commands.GetCommandInstance(typeof(ExecuteQueryCommand));
-                query.SendCommand(client.ClientSocket, query.Prepare("SELECT Number FROM Calls ORDER BY No", 0, 10));
-                Assert.True(client.WaitResponseMutex(typeof(ExecuteQueryResponse)));
-                DataTable table = ((ExecuteQueryResponse)client.Responses.GetCommandInstance(typeof(ExecuteQueryResponse))).ReturnedDataSet.Tables[0];
+                Assert.True(Fixtures.Send<AuthenticateResponse>(client, typeof(AuthenticateCommand), "admin", "secret", "test").ReturnedAccept);
+                DataTable table = Fixtures.Send<ExecuteQueryResponse>(client, typeof(ExecuteQueryCommand), "SELECT Number FROM Calls ORDER BY No", 0, 10).ReturnedDataSet.Tables[0];
                 Assert.Equal(3, table.Rows.Count);
                 client.Close();
 

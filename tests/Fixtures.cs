@@ -5,6 +5,8 @@ using System.Threading;
 using System.Windows.Forms;
 using Evraro.BelvaRo.Reporting;
 using Evraro.BelvaRo.StorageDatabase;
+using Evraro.BelvaRo.TCPBridge;
+using Xunit;
 
 namespace Evraro.BelvaRo.Tests
 {
@@ -44,6 +46,14 @@ namespace Evraro.BelvaRo.Tests
                 File.Copy(file, target);
             }
             return new ReportManager(CreateDatabase(folder), CreateParameters(folder + "ReportSet" + Path.DirectorySeparatorChar));
+        }
+
+        public static T Send<T>(TCPClient client, Type commandType, params object[] parameters) where T : ResponseCommand
+        {
+            Command command = client.Commands.GetCommandInstance(commandType);
+            command.SendCommand(client.ClientSocket, (CommandData)commandType.GetMethod("Prepare").Invoke(command, parameters));
+            Assert.True(client.WaitResponseMutex(typeof(T)));
+            return (T)client.Responses.GetCommandInstance(typeof(T));
         }
 
         public static Control CreateInvokeTarget()
