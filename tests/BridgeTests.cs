@@ -178,5 +178,32 @@ namespace Evraro.BelvaRo.Tests
             m_Client = new TCPClient();
             Assert.False(Connect());
         }
+
+        [Fact]
+        public void APeerThatResetsItsConnectionIsALostConnection()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TcpClient peer = new TcpClient();
+            peer.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            TcpClient accepted = listener.AcceptTcpClient();
+            peer.LingerState = new LingerOption(true, 0);
+            peer.Close();
+            m_Server.ClientLoop(accepted);
+            Assert.True(Connect());
+            Assert.True(Authenticate("secret").ReturnedAccept);
+
+            ManualResetEvent lost = new ManualResetEvent(false);
+            TCPClient client = new TCPClient();
+            client.ConnectionLost = delegate(IOException ex) { lost.Set(); };
+            peer = new TcpClient();
+            peer.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            accepted = listener.AcceptTcpClient();
+            listener.Stop();
+            accepted.LingerState = new LingerOption(true, 0);
+            accepted.Close();
+            client.ClientLoop(peer);
+            Assert.True(lost.WaitOne(0));
+        }
     }
 }

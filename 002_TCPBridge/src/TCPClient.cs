@@ -241,8 +241,17 @@ namespace Evraro.BelvaRo.TCPBridge
                     }
                 }
 
-                Console.WriteLine("Reception loop, compression=" + ShouldCompress(client));
-                if (ShouldCompress(client))
+                bool compress = false;
+                try
+                {
+                    compress = ShouldCompress(client);
+                }
+                catch (SocketException)
+                {
+                    // A reset connection has no remote end point, its read ends at once
+                }
+                Console.WriteLine("Reception loop, compression=" + compress);
+                if (compress)
                 {
                     if (deflate == null)
                     {
@@ -270,7 +279,7 @@ namespace Evraro.BelvaRo.TCPBridge
 
                 try
                 {
-                    if (ShouldCompress(client))
+                    if (compress)
                     {
                         receivedLen = deflate.EndRead(ar);
                     }

@@ -130,8 +130,22 @@ namespace Evraro.BelvaRo.TCPBridge
   
             while (true)
             {
-                Console.WriteLine("Reception loop, compression=" + TCPClient.ShouldCompress(client));           
-                if (TCPClient.ShouldCompress(client))
+                bool compress = false;
+                try
+                {
+                    compress = TCPClient.ShouldCompress(client);
+                }
+                catch (SocketException)
+                {
+                    // A reset connection has no remote end point, its read ends at once
+                }
+                catch (System.ObjectDisposedException)
+                {
+                    // Client has exited cleanly
+                    break;
+                }
+                Console.WriteLine("Reception loop, compression=" + compress);           
+                if (compress)
                 {
                     if (decompressor == null)
                         decompressor = new DeflateStream(client.GetStream(), CompressionMode.Decompress, true);                    
@@ -150,7 +164,7 @@ namespace Evraro.BelvaRo.TCPBridge
                 {
                     try
                     {                        
-                        if (TCPClient.ShouldCompress(client))
+                        if (compress)
                             byteCount = decompressor.EndRead(readResult);
                         else
                             byteCount = client.GetStream().EndRead(readResult);
@@ -171,9 +185,10 @@ namespace Evraro.BelvaRo.TCPBridge
                             break;
                         }
                     }
-                    catch (System.ObjectDisposedException)
+                    catch (System.InvalidOperationException)
                     {
                         // Client has exited cleanly
+                        client.Close();
                         break;
                     }
 
