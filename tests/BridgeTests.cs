@@ -107,9 +107,18 @@ namespace Evraro.BelvaRo.Tests
             Connect();
             Authenticate("secret");
 
-            Assert.Empty(Send<ExecuteQueryResponse>(typeof(ExecuteQueryCommand), "SELECT Nope FROM Missing", 0, 10).ReturnedDataSet.Tables);
-            Assert.Equal(-1, Send<ExecuteNonQueryResponse>(typeof(ExecuteNonQueryCommand), "DELETE FROM Missing").ReturnedRowCount);
-            Assert.Equal(-1000, Send<ExecuteScalarResponse>(typeof(ExecuteScalarCommand), "SELECT Nope FROM Missing").ReturnedScalar);
+            ExecuteQueryResponse query = Send<ExecuteQueryResponse>(typeof(ExecuteQueryCommand), "SELECT Nope FROM Missing", 0, 10);
+            Assert.Empty(query.ReturnedDataSet.Tables);
+            Assert.Contains("no such table: Missing", query.ReturnedDescription);
+            ExecuteNonQueryResponse nonQuery = Send<ExecuteNonQueryResponse>(typeof(ExecuteNonQueryCommand), "DELETE FROM Missing");
+            Assert.Equal(-1, nonQuery.ReturnedRowCount);
+            Assert.Contains("no such table: Missing", nonQuery.ReturnedDescription);
+            ExecuteScalarResponse scalar = Send<ExecuteScalarResponse>(typeof(ExecuteScalarCommand), "SELECT Nope FROM Missing");
+            Assert.Equal(-1000, scalar.ReturnedScalar);
+            Assert.Contains("no such table: Missing", scalar.ReturnedDescription);
+            GetTableSchemaResponse schema = Send<GetTableSchemaResponse>(typeof(GetTableSchemaCommand), "Missing");
+            Assert.Empty(schema.ReturnedSchema.Columns);
+            Assert.Contains("no such table: Missing", schema.ReturnedDescription);
             Assert.Equal(-1001, Send<ExecuteScalarResponse>(typeof(ExecuteScalarCommand), "SELECT No FROM Calls WHERE No = 0").ReturnedScalar);
         }
 
@@ -177,6 +186,43 @@ namespace Evraro.BelvaRo.Tests
             m_Server.ClientAcceptCallback(pendingAccept);
             m_Client = new TCPClient();
             Assert.False(Connect());
+        }
+
+        [Fact]
+        public void PacketsThatArriveTogetherOrInPiecesAreEachProcessed()
+        {
+            Connect();
+            AuthenticateCommand authenticate = (AuthenticateCommand)m_Client.Commands.GetCommandInstance(typeof(AuthenticateCommand));
+            ExecuteScalarCommand count = (ExecuteScalarCommand)m_Client.Commands.GetCommandInstance(typeof(ExecuteScalarCommand));
+            byte[] commands = Fixtures.Frame(authenticate.Prepare("admin", "secret", "test"), count.Prepare("SELECT COUNT(*) FROM Calls"));
+            m_Client.ClientSocket.GetStream().Write(commands, 0, commands.Length);
+            Assert.True(m_Client.Responses.GetCommandInstance(typeof(AuthenticateResponse)).Mutex.WaitOne(10000));
+            Assert.True(m_Client.Responses.GetCommandInstance(typeof(ExecuteScalarResponse)).Mutex.WaitOne(10000));
+            Assert.Equal(3L, ((ExecuteScalarResponse)m_Client.Responses.GetCommandInstance(typeof(ExecuteScalarResponse))).ReturnedScalar);
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TCPClient client = new TCPClient();
+            client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            TcpClient middleware = listener.AcceptTcpClient();
+            listener.Stop();
+            Assert.True(client.WaitResponseMutex(typeof(ConnectResponse)));
+            ExecuteNonQueryResponse rows = (ExecuteNonQueryResponse)client.Responses.GetCommandInstance(typeof(ExecuteNonQueryResponse));
+            ExecuteScalarResponse scalar = (ExecuteScalarResponse)client.Responses.GetCommandInstance(typeof(ExecuteScalarResponse));
+            byte[] responses = Fixtures.Frame(rows.Prepare(2, "Data retrieved with success!"), scalar.Prepare(5L, "Data retrieved with success!"));
+            middleware.GetStream().Write(responses, 0, responses.Length);
+            Assert.True(rows.Mutex.WaitOne(10000));
+            Assert.True(scalar.Mutex.WaitOne(10000));
+            Assert.Equal(5L, scalar.ReturnedScalar);
+
+            byte[] large = Fixtures.Frame(scalar.Prepare(new string('x', 9900000), "Data retrieved with success!"));
+            middleware.GetStream().Write(large, 0, 100);
+            Thread.Sleep(300);
+            middleware.GetStream().Write(large, 100, large.Length - 100);
+            Assert.True(scalar.Mutex.WaitOne(10000));
+            Assert.Equal(9900000, ((string)scalar.ReturnedScalar).Length);
+            client.Close();
+            middleware.Close();
         }
 
         [Fact]

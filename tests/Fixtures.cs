@@ -56,6 +56,18 @@ namespace Evraro.BelvaRo.Tests
             return (T)client.Responses.GetCommandInstance(typeof(T));
         }
 
+        public static byte[] Frame(params CommandData[] packets)
+        {
+            MemoryStream frames = new MemoryStream();
+            foreach (CommandData packet in packets)
+            {
+                frames.Write(BitConverter.GetBytes((short)packet.ID), 0, 2);
+                frames.Write(BitConverter.GetBytes(packet.ByteParameters.Length), 0, 4);
+                frames.Write(packet.ByteParameters, 0, packet.ByteParameters.Length);
+            }
+            return frames.ToArray();
+        }
+
         public static Control CreateInvokeTarget()
         {
             Control target = null;

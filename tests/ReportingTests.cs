@@ -27,6 +27,11 @@ namespace Evraro.BelvaRo.Tests
             Directory.CreateDirectory(m_Folder + "Empty");
             Assert.Null(new ReportManager(null, Fixtures.CreateParameters(m_Folder + "Empty" + Path.DirectorySeparatorChar)).GetDirectories());
             Assert.Null(new ReportManager(null, Fixtures.CreateParameters(m_Folder + "Missing" + Path.DirectorySeparatorChar)).GetReportNames("General"));
+
+            File.WriteAllText(m_Folder + "Empty" + Path.DirectorySeparatorChar + "Report-1.html", "");
+            ReportManager withoutTable = new ReportManager(null, Fixtures.CreateParameters(m_Folder + "Empty" + Path.DirectorySeparatorChar));
+            Assert.Null(withoutTable.GetDirectories());
+            Assert.Null(withoutTable.GetReportNames("General"));
         }
 
         [Fact]
@@ -72,6 +77,10 @@ namespace Evraro.BelvaRo.Tests
             Assert.Contains("average duration: 30 s", report.Output);
             Assert.Contains("<td>5550003</td>", report.Output);
             Assert.DoesNotContain("<td>5550001</td>", report.Output);
+
+            report.GetParameter("Extension").Value = "O'Brien";
+            report.Generate();
+            Assert.Contains("Calls: 0,", report.Output);
         }
 
         [Fact]
@@ -85,11 +94,13 @@ namespace Evraro.BelvaRo.Tests
             Assert.Contains("W=\"2026-01-08 00:00:00\" WP=2026-01-08", report.Output);
             Assert.Contains("S=\"2026-12-01 00:00:00\"", report.Output);
             Assert.Contains("H=(CallDate LIKE '% 08:0%' OR CallDate LIKE '% 08:1%')", report.Output);
+            Assert.Contains("H2=(CallDate LIKE '% 08:0%' OR CallDate LIKE '% 08:1%' OR CallDate LIKE '% 23:5%')", report.Output);
             Assert.Contains("N=3", report.Output);
             Assert.Contains("F=<table", report.Output);
             Assert.Contains("<td>5550001</td>", report.Output);
             Assert.DoesNotContain("<td>5550002</td>", report.Output);
             Assert.Contains("Z=<i>No calls found.</i>", report.Output);
+            Assert.Contains("L=1", report.Output);
         }
 
         [Fact]
@@ -150,12 +161,18 @@ namespace Evraro.BelvaRo.Tests
         }
 
         [Fact]
-        public void AutoReportManagerRaisesReportExceptionWhenAReportCannotBeSaved()
+        public void AutoReportManagerRaisesReportExceptionWhenAReportCannotBeMadeOrSaved()
         {
-            AutoReportManager manager = new AutoReportManager(m_Manager, m_Folder);
+            AutoReportManager manager = new AutoReportManager(m_Manager, m_Folder + "Missing" + Path.DirectorySeparatorChar);
             manager.Items.Add(new AutoReportItem("General", "Calls", new Dictionary<string, string>(), DateTime.Now.DayOfWeek, TimeSpan.Zero, m_Folder + "Missing"));
+            manager.Items.Add(new AutoReportItem("General", "Nope", new Dictionary<string, string>(), DateTime.Now.DayOfWeek, TimeSpan.Zero, m_Folder));
+            int count = 0;
             ManualResetEvent raised = new ManualResetEvent(false);
-            manager.ReportException += delegate(object sender, ReportExceptionEventArgs e) { raised.Set(); };
+            manager.ReportException += delegate(object sender, ReportExceptionEventArgs e)
+            {
+                if (Interlocked.Increment(ref count) == 3)
+                    raised.Set();
+            };
 
             manager.Start();
             Assert.True(raised.WaitOne(10000));

@@ -26,18 +26,20 @@ namespace Evraro.BelvaRo.TCPBridge
         public void CommandReceived(ITCPPeer peer, TcpClient client, CommandData data, string sql, int indexOffset, int maxResults)
         {
             DataSet dataSet = null;
+            string description = "Data retrieved with success!";
             try
             {
                 dataSet = ExecuteQuery(sql, indexOffset, maxResults);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 dataSet = new DataSet();
+                description = ex.Message;
             }
             finally
             {
                 ExecuteQueryResponse response = (ExecuteQueryResponse)((TCPServer)peer).Responses.GetCommandInstance(typeof(ExecuteQueryResponse));
-                response.SendCommand(client, response.Prepare(dataSet, "Data retrieved with success!"));
+                response.SendCommand(client, response.Prepare(dataSet, description));
             }
         }
 

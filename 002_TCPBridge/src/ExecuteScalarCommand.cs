@@ -23,20 +23,22 @@ namespace Evraro.BelvaRo.TCPBridge
         public void CommandReceived(ITCPPeer peer, TcpClient client, CommandData data, string sql)
         {
             object scalar = null;
+            string description = "Data retrieved with success!";
             try
             {
                 scalar = ExecuteScalar(sql);
                 if (scalar == null)
                     scalar = -1001;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 scalar = -1000;
+                description = ex.Message;
             }
             finally
             {
                 ExecuteScalarResponse response = (ExecuteScalarResponse)((TCPServer)peer).Responses.GetCommandInstance(typeof(ExecuteScalarResponse));
-                response.SendCommand(client, response.Prepare(scalar, "Data retrieved with success!"));
+                response.SendCommand(client, response.Prepare(scalar, description));
             }
         }
 

@@ -23,10 +23,20 @@ namespace Evraro.BelvaRo.TCPBridge
 
         public void CommandReceived(ITCPPeer peer, TcpClient client, CommandData data, string tableName)
         {
-            DataTable tableSchema = GetTableSchema(tableName);
+            DataTable tableSchema = null;
+            string description = "Data retrieved with success!";
+            try
+            {
+                tableSchema = GetTableSchema(tableName);
+            }
+            catch (Exception ex)
+            {
+                tableSchema = new DataTable("Table");
+                description = ex.Message;
+            }
 
             GetTableSchemaResponse response = (GetTableSchemaResponse)((TCPServer)peer).Responses.GetCommandInstance(typeof(GetTableSchemaResponse));
-            response.SendCommand(client, response.Prepare(tableSchema, "Data retrieved with success!"));
+            response.SendCommand(client, response.Prepare(tableSchema, description));
         }
 
         public CommandData Prepare(string tableName)

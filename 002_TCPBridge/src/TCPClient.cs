@@ -261,7 +261,7 @@ namespace Evraro.BelvaRo.TCPBridge
                 }
                 else
                 {
-                    ar = client.GetStream().BeginRead(data, index, 500000, null, null);
+                    ar = client.GetStream().BeginRead(data, index, Math.Min(500000, data.Length - index), null, null);
                 }
 
                 while (!ar.AsyncWaitHandle.WaitOne(200, false))
@@ -312,18 +312,21 @@ namespace Evraro.BelvaRo.TCPBridge
                 }
 
                 index += receivedLen;
-                if (index >= 6)
+                while (index >= 6)
                 {
                     int rcvPacketLen = BitConverter.ToInt32(data, 2);
 
                     if (index >= 6 + rcvPacketLen)
                     {
                         if (deflate != null) { deflate.Close(); deflate = null; }
-                        byte[] unusedData = new byte[index - 6];
-                        Array.Copy(data, 6, unusedData, 0, index - 6);
+                        byte[] unusedData = new byte[rcvPacketLen];
+                        Array.Copy(data, 6, unusedData, 0, rcvPacketLen);
                         m_Responses.ProcessCommand(this, client, (CommandCode)BitConverter.ToInt16(data, 0), unusedData);
-                        index = 0;
+                        index -= 6 + rcvPacketLen;
+                        Array.Copy(data, 6 + rcvPacketLen, data, 0, index);
                     }
+                    else
+                        break;
                 }
             }
         }

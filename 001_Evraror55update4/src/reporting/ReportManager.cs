@@ -24,10 +24,11 @@ namespace Evraro.BelvaRo.Reporting
         public IList<string> GetDirectories()
         {
             List<string> directories = new List<string>();
+            string tablePath = m_Parameters.ReportSetPath + m_Parameters.TableName;
 
-            if (!Directory.Exists(m_Parameters.ReportSetPath) ||
-                Directory.GetDirectories(m_Parameters.ReportSetPath).Length == 0 &&
-                Directory.GetFiles(m_Parameters.ReportSetPath).Length == 0)
+            if (!Directory.Exists(tablePath) ||
+                Directory.GetDirectories(tablePath).Length == 0 &&
+                Directory.GetFiles(tablePath).Length == 0)
                 return null;
 
             var d = new DirectoryInfo(m_Parameters.ReportSetPath + m_Parameters.TableName);
@@ -44,10 +45,11 @@ namespace Evraro.BelvaRo.Reporting
         public IList<string> GetReportNames(string directory)
         {
             List<string> reports = new List<string>();
+            string tablePath = m_Parameters.ReportSetPath + m_Parameters.TableName;
 
-            if (!Directory.Exists(m_Parameters.ReportSetPath) ||
-                Directory.GetDirectories(m_Parameters.ReportSetPath).Length == 0 &&
-                Directory.GetFiles(m_Parameters.ReportSetPath).Length == 0)
+            if (!Directory.Exists(tablePath) ||
+                Directory.GetDirectories(tablePath).Length == 0 &&
+                Directory.GetFiles(tablePath).Length == 0)
                 return null;
 
             var d = new DirectoryInfo(m_Parameters.ReportSetPath + m_Parameters.TableName + "\\" + directory);

@@ -60,17 +60,19 @@ namespace Evraro.BelvaRo.TCPBridge
         public void CommandReceived(ITCPPeer peer, TcpClient client, CommandData data, string sql)
         {
             int rowCount = -1;
+            string description = "Data retrieved with success!";
             try
             {
                 rowCount = ExecuteNonQuery(sql);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                description = ex.Message;
             }
 
             ExecuteNonQueryResponse res = (ExecuteNonQueryResponse)((TCPServer)peer).Responses.GetCommandInstance(typeof(ExecuteNonQueryResponse));
 
-            res.SendCommand(client, res.Prepare(rowCount, "Data retrieved with success!"));
+            res.SendCommand(client, res.Prepare(rowCount, description));
         }
 
 

@@ -84,12 +84,15 @@ namespace Evraro.BelvaRo.TCPBridge
 
         public void ClientAuthenticated(TcpClient client)
         {
-            for (int counter = 0; counter < m_Clients.Count; counter++)
+            lock (m_Clients)
             {
-                if (m_Clients[counter].Key == client)
+                for (int counter = 0; counter < m_Clients.Count; counter++)
                 {
-                    m_Clients[counter] = new KeyValuePair<TcpClient, bool>(client, true);
-                    return;
+                    if (m_Clients[counter].Key == client)
+                    {
+                        m_Clients[counter] = new KeyValuePair<TcpClient, bool>(client, true);
+                        return;
+                    }
                 }
             }
         }
@@ -197,7 +200,7 @@ namespace Evraro.BelvaRo.TCPBridge
                     pos += byteCount;
 
                     // Wait for at least a packet header
-                    if (pos >= 6)
+                    while (pos >= 6 && !rejected)
                     {
                         int length = BitConverter.ToInt32(buffer, 2);
 
@@ -218,11 +221,11 @@ namespace Evraro.BelvaRo.TCPBridge
                                 decompressor = null;
                             }
 
-                            realData = new byte[pos - 6];
+                            realData = new byte[length];
 
 
                             // Copy the received data into a smaller buffer and return
-                            System.Array.Copy(buffer, 6, realData, 0, pos - 6);
+                            System.Array.Copy(buffer, 6, realData, 0, length);
 
                             // Don't process anything but a C_AUTHENTICATE if not authenticated
                             lock (m_Clients)
@@ -247,9 +250,12 @@ namespace Evraro.BelvaRo.TCPBridge
                                 this.m_Commands.ProcessCommand(this, client, (CommandCode)BitConverter.ToInt16(buffer, 0), realData);
                             }
 
-                            // Go back to receiving command header
-                            pos = 0;
+                            // Keep what follows the packet and go back to its command header
+                            pos -= 6 + length;
+                            System.Array.Copy(buffer, 6 + length, buffer, 0, pos);
                         }
+                        else
+                            break;
                     }
                 }
 

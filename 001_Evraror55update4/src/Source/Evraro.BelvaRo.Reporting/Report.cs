@@ -100,6 +100,7 @@ namespace Evraro.BelvaRo.Reporting
             int pos_end = -1;
             string variable = "";
             string replacer = "";
+            Dictionary<string, string> sqlParameters = new Dictionary<string, string>();
 
             //variables
             string commonVariablesCode = "";
@@ -173,10 +174,19 @@ namespace Evraro.BelvaRo.Reporting
                     if (variable.StartsWith("(") && variable.EndsWith(")"))
                     {
                         strOperator = "IN";
+                        string[] items = variable.Substring(1, variable.Length - 2).Split(',');
+                        variable = "(";
+                        for (int i = 0; i < items.Length; i++)
+                        {
+                            sqlParameters["@" + p.ID + i] = items[i].Trim().Trim('\'').Replace("#", "[#]");
+                            variable += (i == 0 ? "@" : ",@") + p.ID + i;
+                        }
+                        variable += ")";
                     }
                     else
                     {
-                        variable = "\'" + variable + "\'";
+                        sqlParameters["@" + p.ID] = variable.Replace("#", "[#]");
+                        variable = "@" + p.ID;
                     }
 
                     html = html.Replace("%" + p.ID + "Operator%", strOperator);
@@ -299,10 +309,15 @@ namespace Evraro.BelvaRo.Reporting
                         string fdt = s.Split('-')[1];
 
                         int sh = int.Parse(sdt.Split(':')[0]);
-                        int sm = int.Parse(sdt.Split(':')[1]);
+                        int sm = int.Parse(sdt.Split(':')[1]) / 10 * 10;
 
-                        int fh = int.Parse(fdt.Split(':')[0]);
-                        int fm = int.Parse(fdt.Split(':')[1]);
+                        int fh = int.Parse(fdt.Split(':')[0]) % 24;
+                        int fm = (int.Parse(fdt.Split(':')[1]) + 9) / 10 * 10;
+                        if (fm == 60)
+                        {
+                            fm = 0;
+                            fh = (fh + 1) % 24;
+                        }
 
                         int ch = sh;
                         int cm = sm;
@@ -356,7 +371,7 @@ namespace Evraro.BelvaRo.Reporting
                 try
                 {
                     variable = OptimizeSQLQuery(variable);
-                    replacement = m_Database.ExecuteScalar(variable).ToString();
+                    replacement = m_Database.ExecuteScalar(variable, sqlParameters).ToString();
                 }
                 catch (Exception ex)
                 {
@@ -388,7 +403,7 @@ namespace Evraro.BelvaRo.Reporting
                 try
                 {
                     variable = OptimizeSQLQuery(variable);
-                    dset = m_Database.ExecuteQuery(variable, 0, maxCount);
+                    dset = m_Database.ExecuteQuery(variable, 0, maxCount, sqlParameters);
                 }
                 catch (Exception ex)
                 {
@@ -506,8 +521,9 @@ namespace Evraro.BelvaRo.Reporting
 
             string pattern = @"([A-Za-zèéêëàáâãäçìíîïòóôõöùúûü_]+) (LIKE) ('.*')";
             System.Text.RegularExpressions.MatchCollection matches = System.Text.RegularExpressions.Regex.Matches(sql, pattern);
-            foreach (System.Text.RegularExpressions.Match match in matches)
+            for (int i = matches.Count - 1; i >= 0; i--)
             {
+                System.Text.RegularExpressions.Match match = matches[i];
                 if (!match.Groups[3].Value.Contains("%"))
                 {
                     sql = sql.Substring(0, match.Groups[2].Index) + "=" + sql.Substring(match.Groups[2].Index + match.Groups[2].Length);

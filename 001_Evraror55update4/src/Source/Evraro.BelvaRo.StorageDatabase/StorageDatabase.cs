@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 
 namespace Evraro.BelvaRo.StorageDatabase
 {
@@ -25,20 +27,36 @@ namespace Evraro.BelvaRo.StorageDatabase
             }
         }
 
-        private DbCommand CreateCommand(string sql)
+        private DbCommand CreateCommand(string sql, IDictionary<string, string> parameters)
         {
             DbConnection connection = m_Factory.CreateConnection();
             connection.ConnectionString = m_ConnectionString;
             connection.Open();
             DbCommand command = connection.CreateCommand();
             command.CommandText = sql;
+            // One parameter for each place, in order: OLE DB binds them by position
+            foreach (Match match in Regex.Matches(sql, @"@\w+"))
+            {
+                if (parameters != null && parameters.ContainsKey(match.Value))
+                {
+                    DbParameter parameter = command.CreateParameter();
+                    parameter.ParameterName = match.Value;
+                    parameter.Value = parameters[match.Value];
+                    command.Parameters.Add(parameter);
+                }
+            }
             return command;
         }
 
         public DataSet ExecuteQuery(string sql, int indexOffset, int maxResults)
         {
+            return ExecuteQuery(sql, indexOffset, maxResults, null);
+        }
+
+        public DataSet ExecuteQuery(string sql, int indexOffset, int maxResults, IDictionary<string, string> parameters)
+        {
             DataSet dataSet = new DataSet();
-            using (DbCommand command = CreateCommand(sql))
+            using (DbCommand command = CreateCommand(sql, parameters))
             using (command.Connection)
             {
                 DbDataAdapter adapter = m_Factory.CreateDataAdapter();
@@ -50,7 +68,12 @@ namespace Evraro.BelvaRo.StorageDatabase
 
         public object ExecuteScalar(string sql)
         {
-            using (DbCommand command = CreateCommand(sql))
+            return ExecuteScalar(sql, null);
+        }
+
+        public object ExecuteScalar(string sql, IDictionary<string, string> parameters)
+        {
+            using (DbCommand command = CreateCommand(sql, parameters))
             using (command.Connection)
             {
                 return command.ExecuteScalar();
@@ -59,7 +82,7 @@ namespace Evraro.BelvaRo.StorageDatabase
 
         public int ExecuteNonQuery(string sql)
         {
-            using (DbCommand command = CreateCommand(sql))
+            using (DbCommand command = CreateCommand(sql, null))
             using (command.Connection)
             {
                 return command.ExecuteNonQuery();
@@ -69,7 +92,7 @@ namespace Evraro.BelvaRo.StorageDatabase
         public DataTable GetTableSchema(string tableName)
         {
             DataTable schema = new DataTable(tableName);
-            using (DbCommand command = CreateCommand("SELECT * FROM [" + tableName + "]"))
+            using (DbCommand command = CreateCommand("SELECT * FROM [" + tableName + "]", null))
             using (command.Connection)
             {
                 DbDataAdapter adapter = m_Factory.CreateDataAdapter();

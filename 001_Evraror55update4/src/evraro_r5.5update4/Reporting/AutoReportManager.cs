@@ -91,15 +91,18 @@ namespace Evraro.BelvaRo.Reporting
 
         public void Stop()
         {
+            Timer timer;
             lock (m_Lock)
             {
-                if (m_Timer != null)
-                {
-                    WaitHandle handle = new AutoResetEvent(false);
-                    m_Timer.Dispose(handle);
-                    handle.WaitOne();
-                    m_Timer = null;
-                }
+                timer = m_Timer;
+                m_Timer = null;
+            }
+            // The callback takes the lock too: wait for it outside of the lock
+            if (timer != null)
+            {
+                WaitHandle handle = new AutoResetEvent(false);
+                timer.Dispose(handle);
+                handle.WaitOne();
             }
         }
 
@@ -139,6 +142,10 @@ namespace Evraro.BelvaRo.Reporting
                         {
                             RaiseReportException(ex);
                         }
+                        catch (Exception ex)
+                        {
+                            RaiseReportException(new ReportException(ex.Message, ex));
+                        }
 
                         somethingToDo = true;
                     }
@@ -147,7 +154,14 @@ namespace Evraro.BelvaRo.Reporting
 
             if (somethingToDo == true)
             {
-                Save();
+                try
+                {
+                    Save();
+                }
+                catch (Exception ex)
+                {
+                    RaiseReportException(new ReportException(ex.Message, ex));
+                }
             }
         }
 
