@@ -31,7 +31,7 @@ namespace Evraro.BelvaRo.Reporting
                 Directory.GetFiles(tablePath).Length == 0)
                 return null;
 
-            var d = new DirectoryInfo(m_Parameters.ReportSetPath + m_Parameters.TableName);
+            var d = new DirectoryInfo(tablePath);
             var di = d.GetDirectories();
             for (int i = 0; i < di.Length; i++)
             {
@@ -52,7 +52,7 @@ namespace Evraro.BelvaRo.Reporting
                 Directory.GetFiles(tablePath).Length == 0)
                 return null;
 
-            var d = new DirectoryInfo(m_Parameters.ReportSetPath + m_Parameters.TableName + "\\" + directory);
+            var d = new DirectoryInfo(tablePath + "\\" + directory);
 
             var reportfiles = d.GetFiles("*.html");
             for (int i = 0; i < reportfiles.Length; i++)

@@ -168,6 +168,9 @@ namespace Evraro.BelvaRo.Reporting
                     variable = p.Value.ToString();
                 }
 
+                // Protecting the server part of the path from escaping
+                variable = variable.Replace("#", "[#]");
+
                 string strOperator = "LIKE";
                 if (p.Type.StartsWith("&&"))
                 {
@@ -178,22 +181,19 @@ namespace Evraro.BelvaRo.Reporting
                         variable = "(";
                         for (int i = 0; i < items.Length; i++)
                         {
-                            sqlParameters["@" + p.ID + i] = items[i].Trim().Trim('\'').Replace("#", "[#]");
+                            sqlParameters["@" + p.ID + i] = items[i].Trim().Trim('\'');
                             variable += (i == 0 ? "@" : ",@") + p.ID + i;
                         }
                         variable += ")";
                     }
                     else
                     {
-                        sqlParameters["@" + p.ID] = variable.Replace("#", "[#]");
+                        sqlParameters["@" + p.ID] = variable;
                         variable = "@" + p.ID;
                     }
 
                     html = html.Replace("%" + p.ID + "Operator%", strOperator);
                 }
-
-                // Protecting the server part of the path from escaping
-                variable = variable.Replace("#", "[#]");
 
                 html = html.Replace("%" + p.ID + "%", variable);
             }

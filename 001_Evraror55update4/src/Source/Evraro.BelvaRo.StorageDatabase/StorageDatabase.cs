@@ -34,15 +34,18 @@ namespace Evraro.BelvaRo.StorageDatabase
             connection.Open();
             DbCommand command = connection.CreateCommand();
             command.CommandText = sql;
-            // One parameter for each place, in order: OLE DB binds them by position
-            foreach (Match match in Regex.Matches(sql, @"@\w+"))
+            if (parameters != null)
             {
-                if (parameters != null && parameters.ContainsKey(match.Value))
+                // One parameter for each place, in order: OLE DB binds them by position
+                foreach (Match match in Regex.Matches(sql, @"@\w+"))
                 {
-                    DbParameter parameter = command.CreateParameter();
-                    parameter.ParameterName = match.Value;
-                    parameter.Value = parameters[match.Value];
-                    command.Parameters.Add(parameter);
+                    if (parameters.ContainsKey(match.Value))
+                    {
+                        DbParameter parameter = command.CreateParameter();
+                        parameter.ParameterName = match.Value;
+                        parameter.Value = parameters[match.Value];
+                        command.Parameters.Add(parameter);
+                    }
                 }
             }
             return command;
