@@ -108,14 +108,14 @@ namespace Evraro.BelvaRo.Reporting
             commonVariablesCode = sr_variables.ReadToEnd();
             sr_variables.Close();
 
-            string[] tmp1 = commonVariablesCode.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            string[] tmp2 = new string[tmp1.Length];
-            string[] tmp3 = new string[tmp1.Length];
-            for (int i = 0; i < tmp1.Length; i++)
+            string[] commonVariableLines = commonVariablesCode.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] commonVariableNames = new string[commonVariableLines.Length];
+            string[] commonVariableValues = new string[commonVariableLines.Length];
+            for (int i = 0; i < commonVariableLines.Length; i++)
             {
-                string[] kv = tmp1[i].Split(new char[] { '=' }, 2);
-                tmp2[i] = kv[0];
-                tmp3[i] = kv[1];
+                string[] kv = commonVariableLines[i].Split(new char[] { '=' }, 2);
+                commonVariableNames[i] = kv[0];
+                commonVariableValues[i] = kv[1];
             }
 
             //css
@@ -145,9 +145,9 @@ namespace Evraro.BelvaRo.Reporting
                 html = html.Replace("%MinDurationSQL%", "%MinDurationSQLJet%");
             }
 
-            for (int i = tmp2.Length - 1; i >= 0; i--)
+            for (int i = commonVariableNames.Length - 1; i >= 0; i--)
             {
-                html = html.Replace(tmp2[i], tmp3[i]);
+                html = html.Replace(commonVariableNames[i], commonVariableValues[i]);
             }
 
             foreach (ReportParam p in m_Parameters)
@@ -217,13 +217,13 @@ namespace Evraro.BelvaRo.Reporting
             {
                 pos_end = html.IndexOf(")%", pos_start) + 2;
                 variable = html.Substring(pos_start + 13, pos_end - 2 - (pos_start + 13));
-                string[] ovariable = variable.Split(',');
+                string[] weekDayArguments = variable.Split(',');
 
-                if (ovariable[0] == "")
-                    ovariable[0] = DateTime.Now.Year.ToString();
-                DateTime dt = CalcWeekDay(int.Parse(ovariable[0]), int.Parse(ovariable[1]),
-                    (DayOfWeek)int.Parse(ovariable[2]));
-                if (ovariable.Length > 3 && ovariable[3] == "p")
+                if (weekDayArguments[0] == "")
+                    weekDayArguments[0] = DateTime.Now.Year.ToString();
+                DateTime dt = CalcWeekDay(int.Parse(weekDayArguments[0]), int.Parse(weekDayArguments[1]),
+                    (DayOfWeek)int.Parse(weekDayArguments[2]));
+                if (weekDayArguments.Length > 3 && weekDayArguments[3] == "p")
                     replacer = dt.Year.ToString("0000") + "-" + dt.Month.ToString("00") + "-" + dt.Day.ToString("00");
                 else if (m_Database.LocalDatabaseType == typeof(JetLocalDatabase))
                     replacer = "(DateSerial(" + dt.Year.ToString() + "," + dt.Month.ToString() + "," + dt.Day.ToString()

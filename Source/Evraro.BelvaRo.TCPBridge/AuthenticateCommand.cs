@@ -29,8 +29,7 @@ namespace Evraro.BelvaRo.TCPBridge
             if (accepted)
                 ((TCPServer)peer).ClientAuthenticated(client);
             AuthenticateResponse response = new AuthenticateResponse();
-            CommandData cData = response.Prepare(accepted, desc);
-            response.SendCommand(client, cData);
+            response.SendCommand(client, response.Prepare(accepted, desc));
         }
 
         public CommandData Prepare(string user, string password, string uniqueId)

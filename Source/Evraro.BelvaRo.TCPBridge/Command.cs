@@ -167,8 +167,7 @@ namespace Evraro.BelvaRo.TCPBridge
             byte[] ret = new byte[offset];
             Array.Copy(buffer, 0, ret, 0, offset);
 
-            CommandData data = new CommandData(this.GetManagedID(), ret);
-            return data;
+            return new CommandData(this.GetManagedID(), ret);
         }
 
         public void SendCommand(TcpClient client, CommandData data)
@@ -190,7 +189,7 @@ namespace Evraro.BelvaRo.TCPBridge
                 }
                 else
                 {
-                    client.GetStream().Write(buffer, 0, buffer.Length); ;
+                    client.GetStream().Write(buffer, 0, buffer.Length);
                 }
             }
             catch (ObjectDisposedException)

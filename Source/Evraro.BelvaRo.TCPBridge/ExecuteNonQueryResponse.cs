@@ -30,9 +30,9 @@ namespace Evraro.BelvaRo.TCPBridge
 			}
 		}
 
-        public override List<System.Type> GetParameters()
+        public override List<Type> GetParameters()
         {
-            List<System.Type> ret = new List<System.Type>();
+            List<Type> ret = new List<Type>();
             ret.Add(typeof(int));
             ret.Add(typeof(string));
             return ret;

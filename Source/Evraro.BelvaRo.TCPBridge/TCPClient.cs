@@ -319,9 +319,9 @@ namespace Evraro.BelvaRo.TCPBridge
                     if (index >= 6 + rcvPacketLen)
                     {
                         if (deflate != null) { deflate.Close(); deflate = null; }
-                        byte[] unusedData = new byte[rcvPacketLen];
-                        Array.Copy(data, 6, unusedData, 0, rcvPacketLen);
-                        m_Responses.ProcessCommand(this, client, (CommandCode)BitConverter.ToInt16(data, 0), unusedData);
+                        byte[] packetData = new byte[rcvPacketLen];
+                        Array.Copy(data, 6, packetData, 0, rcvPacketLen);
+                        m_Responses.ProcessCommand(this, client, (CommandCode)BitConverter.ToInt16(data, 0), packetData);
                         index -= 6 + rcvPacketLen;
                         Array.Copy(data, 6 + rcvPacketLen, data, 0, index);
                     }

@@ -266,12 +266,12 @@ namespace Evraro.BelvaRo.TCPBridge
 
         public bool WaitCommandMutex(Type command)
         {
-            return m_Commands.GetCommandInstance(command).Mutex.WaitOne(120000, false);
+            return m_Commands.GetCommandInstance(command).Mutex.WaitOne(TCPClient.MutexTimeout, false);
         }
 
         public bool WaitResponseMutex(Type response)
         {
-            return m_Responses.GetCommandInstance(response).Mutex.WaitOne(120000, false);
+            return m_Responses.GetCommandInstance(response).Mutex.WaitOne(TCPClient.MutexTimeout, false);
         }
     }
 }
